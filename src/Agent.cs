@@ -252,7 +252,7 @@ namespace DocRelay.Client
 				{
 					if(_detailedLogs)
 					{
-						_logFile.LogMessage("[{0} Reconnecting]: no more retries left.");
+						_logFile.LogMessage("[{0} Reconnecting]: no more retries left.", DateTimeOffset.Now);
 					}
 				}
 
@@ -451,7 +451,7 @@ namespace DocRelay.Client
 			else if (!string.IsNullOrEmpty(message.Title))
 			{
 				// if the message has no specified printer: we interprit it as a regular message... matching title!
-				if (_handlers.SingleOrDefault(h => h.Key.Equals(message.Title, StringComparison.OrdinalIgnoreCase)).Value is MessageHanldingOptions handlerOptions)
+				if (_handlers.SingleOrDefault(h => h.Key.Equals(message.Title, StringComparison.OrdinalIgnoreCase)).Value is MessageHanldingOptions handlerOptions && handlerOptions.Enabled)
 				{
 					return await HandleMessage(handlerOptions, message);
 				}
@@ -481,7 +481,7 @@ namespace DocRelay.Client
 						Directory.CreateDirectory(_printSettings.SpoolPath);
 					}
 
-					if (message.Files.Any())
+					if (message.Files?.Any() == true)
 					{
 						for (int i = 0; i < message.Files.Length; i++)
 						{
