@@ -468,6 +468,20 @@ namespace DocRelay.Client
 			}
 		}
 
+		/// <summary>
+		/// The full path of a file in the spool folder; a name that leads out of the folder is refused.
+		/// </summary>
+		private string SpoolFilePath(string fileName)
+		{
+			var spoolPath = Path.GetFullPath(_printSettings.SpoolPath);
+			var filePath = Path.GetFullPath(fileName, spoolPath);
+			if (!filePath.StartsWith(Path.TrimEndingDirectorySeparator(spoolPath) + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+			{
+				throw new IOException($"'{fileName}' is outside the spool folder.");
+			}
+			return filePath;
+		}
+
 		private async Task<bool> HandleMessage(MessageHanldingOptions handlerOptions, Message message)
 		{
 			var timestamp = DateTime.Now.ToString("yyyyMMddTHHmmss.fff");
@@ -505,16 +519,16 @@ namespace DocRelay.Client
 							if (handlerOptions.SaveFile.SaveMetaData)
 							{
 								var jsonString = JsonConvert.SerializeObject(message.DataFields);
-								await File.WriteAllTextAsync(Path.Combine(_printSettings.SpoolPath, Path.ChangeExtension(fileNamePattern, ".json")), jsonString);
+								await File.WriteAllTextAsync(SpoolFilePath(Path.ChangeExtension(fileNamePattern, ".json")), jsonString);
 							}
 
 							if (handlerOptions.SaveFile.ConvertFromB64)
 							{
-								await File.WriteAllBytesAsync(Path.Combine(_printSettings.SpoolPath, fileNamePattern), Convert.FromBase64String(fileData));
+								await File.WriteAllBytesAsync(SpoolFilePath(fileNamePattern), Convert.FromBase64String(fileData));
 							}
 							else
 							{
-								await File.WriteAllTextAsync(Path.Combine(_printSettings.SpoolPath, fileNamePattern), fileData);
+								await File.WriteAllTextAsync(SpoolFilePath(fileNamePattern), fileData);
 							}
 						}
 					}
@@ -534,16 +548,16 @@ namespace DocRelay.Client
 						if (handlerOptions.SaveFile.SaveMetaData)
 						{
 							var jsonString = JsonConvert.SerializeObject(message.DataFields);
-							await File.WriteAllTextAsync(Path.Combine(_printSettings.SpoolPath, Path.ChangeExtension(fileData, ".json")), jsonString);
+							await File.WriteAllTextAsync(SpoolFilePath(Path.ChangeExtension(fileData, ".json")), jsonString);
 						}
 
 						if (handlerOptions.SaveFile.ConvertFromB64)
 						{
-							await File.WriteAllBytesAsync(Path.Combine(_printSettings.SpoolPath, fileData), Convert.FromBase64String(message.RawData));
+							await File.WriteAllBytesAsync(SpoolFilePath(fileData), Convert.FromBase64String(message.RawData));
 						}
 						else
 						{
-							await File.WriteAllTextAsync(Path.Combine(_printSettings.SpoolPath, fileData), message.RawData);
+							await File.WriteAllTextAsync(SpoolFilePath(fileData), message.RawData);
 						}
 					}
 					return true;
@@ -558,7 +572,7 @@ namespace DocRelay.Client
 			{
 				try
 				{
-					Process cmd = new Process();
+					using Process cmd = new Process();
 					cmd.StartInfo.FileName = handlerOptions.RunCommand.CommandExe;
 					var commandArgs = handlerOptions.RunCommand.CommandArgs ?? string.Empty;
 
@@ -637,11 +651,11 @@ namespace DocRelay.Client
 					{
 						if (printerOptions.ConvertFromB64)
 						{
-							await File.WriteAllBytesAsync(Path.Combine(_printSettings.SpoolPath, finalFileName), Convert.FromBase64String(printMessage.RawData));
+							await File.WriteAllBytesAsync(SpoolFilePath(finalFileName), Convert.FromBase64String(printMessage.RawData));
 						}
 						else
 						{
-							await File.WriteAllTextAsync(Path.Combine(_printSettings.SpoolPath, finalFileName), printMessage.RawData);
+							await File.WriteAllTextAsync(SpoolFilePath(finalFileName), printMessage.RawData);
 						}
 						return true;
 					}
@@ -653,7 +667,7 @@ namespace DocRelay.Client
 				case PrintSettings.PrinterOptions.ActionType.RunCommand:
 					try
 					{
-						Process cmd = new Process();
+						using Process cmd = new Process();
 						cmd.StartInfo.FileName = printerOptions.CommandExe;
 						var commandArgs = new StringBuilder(printerOptions.CommandArgs ?? string.Empty)
 							.Replace("{{Printer}}", "\"" + CommandArgsHelper.EscapeQuotes(printMessage.Printer) + "\"")

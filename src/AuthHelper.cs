@@ -6,6 +6,12 @@ namespace DocRelay.Client;
 public static class AuthHelper
 {
     /// <summary>
+    /// A body that is not an error reply, such as an HTML error page, reads as null, so that the
+    /// HTTP error is rethrown.
+    /// </summary>
+    private static readonly JsonSerializerSettings SkipUnreadableJson = new() { Error = (_, args) => args.ErrorContext.Handled = true };
+
+    /// <summary>
     /// Attempts to connect to the server using username/password
     /// </summary>
     public static async Task<AuthResponse> LoginAsync(Uri serverUri, string company, string username, string password)
@@ -44,7 +50,7 @@ public static class AuthHelper
         }
         catch
         {
-            var errorResponse = JsonConvert.DeserializeObject<ErrorResponse>(respBody);
+            var errorResponse = JsonConvert.DeserializeObject<ErrorResponse>(respBody, SkipUnreadableJson);
             if (errorResponse != null)
             {
                 throw new AuthError(errorResponse);
@@ -91,7 +97,7 @@ public static class AuthHelper
         }
         catch
         {
-            var errorResponse = JsonConvert.DeserializeObject<ErrorResponse>(respBody);
+            var errorResponse = JsonConvert.DeserializeObject<ErrorResponse>(respBody, SkipUnreadableJson);
             if (errorResponse != null)
             {
                 throw new AuthError(errorResponse);

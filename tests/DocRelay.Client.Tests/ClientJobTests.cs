@@ -98,6 +98,15 @@ public class ClientJobTests(JobsRelay relay) : IClassFixture<JobsRelay>
         Assert.Equal("hello world", File.ReadAllText(InSpool("run.txt")));
     }
 
+    [Fact]
+    public async Task FileNamesFromTheServerStayInTheSpool()
+    {
+        Assert.False(await relay.Send(new { printer = "Labels", title = "x/../../Invoice", copies = 1,
+            dataFields = new { Order = "1" }, rawData = "AA==" }));
+        Assert.False(await relay.Send(new { title = "Note", dataFields = new { Id = "x/../../7" }, rawData = "x" }));
+        Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(relay.Spool)!));
+    }
+
     [Theory]
     [InlineData("Nobody")]
     [InlineData("Muted")]
