@@ -534,30 +534,30 @@ namespace DocRelay.Client
 					}
 					else
 					{
-						string fileData = handlerOptions.SaveFile.FileName;
+						string fileName = handlerOptions.SaveFile.FileName;
 
-						fileData = fileData.Replace("{{Title}}", message.Title);
-						fileData = fileData.Replace("{{TimeStamp}}", timestamp);
+						fileName = fileName.Replace("{{Title}}", message.Title);
+						fileName = fileName.Replace("{{TimeStamp}}", timestamp);
 						foreach (var kvp in message.DataFields)
 						{
-							fileData = fileData.Replace("{{" + kvp.Key + "}}", kvp.Value, StringComparison.OrdinalIgnoreCase);
+							fileName = fileName.Replace("{{" + kvp.Key + "}}", kvp.Value, StringComparison.OrdinalIgnoreCase);
 						}
 
-						_logFile.LogMessage("[{0} HandleMessage]: save to file: '{1}'.", DateTimeOffset.Now, fileData);
+						_logFile.LogMessage("[{0} HandleMessage]: save to file: '{1}'.", DateTimeOffset.Now, fileName);
 
 						if (handlerOptions.SaveFile.SaveMetaData)
 						{
 							var jsonString = JsonConvert.SerializeObject(message.DataFields);
-							await File.WriteAllTextAsync(SpoolFilePath(Path.ChangeExtension(fileData, ".json")), jsonString);
+							await File.WriteAllTextAsync(SpoolFilePath(Path.ChangeExtension(fileName, ".json")), jsonString);
 						}
 
 						if (handlerOptions.SaveFile.ConvertFromB64)
 						{
-							await File.WriteAllBytesAsync(SpoolFilePath(fileData), Convert.FromBase64String(message.RawData));
+							await File.WriteAllBytesAsync(SpoolFilePath(fileName), Convert.FromBase64String(message.RawData));
 						}
 						else
 						{
-							await File.WriteAllTextAsync(SpoolFilePath(fileData), message.RawData);
+							await File.WriteAllTextAsync(SpoolFilePath(fileName), message.RawData);
 						}
 					}
 					return true;
