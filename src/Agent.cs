@@ -131,7 +131,7 @@ namespace DocRelay.Client
 						{
 							httpOptions.AccessTokenProvider = RefreshAccessToken;
 						})
-						.WithAutomaticReconnect(new DocRelay.Client.Agent.ReconnectionPolicy(_logFile, _connectionOptions.DetailedLog));
+						.WithAutomaticReconnect(new ReconnectionPolicy(_logFile, _connectionOptions.DetailedLog));
 
 					_connection = builder.Build();
 
@@ -639,23 +639,21 @@ namespace DocRelay.Client
 						}
 					}
 
-					string finalFileName = fileName;
-
 					if (!Directory.Exists(_printSettings.SpoolPath))
 					{
 						Directory.CreateDirectory(_printSettings.SpoolPath);
 					}
 
-					_logFile.LogMessage("[{0} PrintMessage]: save to file: '{1}'.", DateTimeOffset.Now, finalFileName);
+					_logFile.LogMessage("[{0} PrintMessage]: save to file: '{1}'.", DateTimeOffset.Now, fileName);
 					try
 					{
 						if (printerOptions.ConvertFromB64)
 						{
-							await File.WriteAllBytesAsync(SpoolFilePath(finalFileName), Convert.FromBase64String(printMessage.RawData));
+							await File.WriteAllBytesAsync(SpoolFilePath(fileName), Convert.FromBase64String(printMessage.RawData));
 						}
 						else
 						{
-							await File.WriteAllTextAsync(SpoolFilePath(finalFileName), printMessage.RawData);
+							await File.WriteAllTextAsync(SpoolFilePath(fileName), printMessage.RawData);
 						}
 						return true;
 					}

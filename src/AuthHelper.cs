@@ -44,9 +44,7 @@ public static class AuthHelper
         try
         {
             response.EnsureSuccessStatusCode();
-            var token = JsonConvert.DeserializeObject<AuthResponse>(respBody);
-
-            return token;
+            return JsonConvert.DeserializeObject<AuthResponse>(respBody);
         }
         catch
         {
@@ -91,9 +89,7 @@ public static class AuthHelper
         try
         {
             response.EnsureSuccessStatusCode();
-            var token = JsonConvert.DeserializeObject<AuthResponse>(respBody);
-
-            return token;
+            return JsonConvert.DeserializeObject<AuthResponse>(respBody);
         }
         catch
         {
